@@ -1,10 +1,11 @@
 using AutoMapper;
 using IdentityServer4.Models;
 
-using Storage = Galtelix.Auth.Storage.Datastore.Data.Models;
-
 namespace Galtelix.Auth.Storage.Datastore.MapperProfiles
 {
+    // Inside the namespace, so that Storage is not taken for the namespace Galtelix.Auth.Storage.
+    using Storage = Galtelix.Auth.Storage.Datastore.Data.Models;
+
     public class ClientClaimMapperProfile : Profile
     {
         public ClientClaimMapperProfile()

@@ -5,10 +5,11 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Galtelix.Orm.Datastore.Repository;
 
-using Orm = Galtelix.Orm.Datastore;
-
 namespace Galtelix.Auth.Storage.Datastore.Services
 {
+    // Inside the namespace, so that Orm is not taken for the namespace Galtelix.Orm.
+    using Orm = Galtelix.Orm.Datastore;
+
     public class CustomCorsPolicyService : ICorsPolicyService
     {
         private readonly IDatastoreRepository _repository;

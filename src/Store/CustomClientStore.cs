@@ -13,6 +13,7 @@ using Microsoft.Extensions.Options;
 using Galtelix.Auth.Storage.Datastore.Data.IdentityServer4.Models;
 using Galtelix.Auth.Storage.Datastore.Data.Models;
 using Galtelix.Auth.Storage.Datastore.Store.Extensions;
+using Galtelix.Orm.Datastore;
 using Galtelix.Orm.Datastore.Repository;
 using Client = Galtelix.Auth.Storage.Datastore.Data.Models.Client;
 using ClientClaim = Galtelix.Auth.Storage.Datastore.Data.Models.ClientClaim;
@@ -85,6 +86,21 @@ public partial class CustomClientStore : IClientStore, IExtendedClientStore
 	public Task<CustomClient> FindCustomClientByIdAsync(string clientId)
 	{
 		return FindClientByIdAsync<CustomClient>(clientId);
+	}
+
+	/// <summary>
+	/// Maps the stored client and the six child kinds stored under it into the sign-in model.
+	/// </summary>
+	private Task<T> ClientEntityToClient<T>(Client entity) where T : IdentityServer4.Models.Client
+	{
+		return entity.AsAncestor(_ancestorOptions)
+			.IncludeDescendants<CorsOrigin>(x => x.ClientId)
+			.IncludeDescendants<ScopeString>(x => x.ClientId)
+			.IncludeDescendants<ClientClaim>(x => x.ClientId)
+			.IncludeDescendants<Data.Models.Secret>(x => x.ClientId)
+			.IncludeDescendants<RedirectUris>(x => x.ClientId)
+			.IncludeDescendants<Data.Models.Property>(x => x.ClientId)
+			.ToModelAsync<T>(_mapper.Map<T>, MapClient);
 	}
 
 	/// <summary>

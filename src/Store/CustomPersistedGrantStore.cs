@@ -1,5 +1,4 @@
 using AutoMapper;
-using Google.Cloud.Datastore.V1;
 using IdentityServer4.Models;
 using IdentityServer4.Stores;
 using Microsoft.Extensions.Logging;
@@ -67,7 +66,7 @@ namespace Galtelix.Auth.Storage.Datastore.Store
                 SessionId = filter.SessionId,
                 Type = filter.Type
             }, _options.Value.StoreNamespace);
-            await _repository.DeleteByIdAsync<DatastorePersistedGrant>(keys, null);
+            await _repository.DeleteByIdAsync<DatastorePersistedGrant>(keys, _options.Value.StoreNamespace);
         }
 
         public Task RemoveAsync(string key)

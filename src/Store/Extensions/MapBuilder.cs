@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
 
-using Orm = Galtelix.Orm.Datastore;
-
 namespace Galtelix.Auth.Storage.Datastore.Store.Extensions
 {
+    // Inside the namespace, so that Orm is not taken for the namespace Galtelix.Orm.
+    using Orm = Galtelix.Orm.Datastore;
+
     public class MapBuilder<TModel>
     {
         public List<Action<TModel, Dictionary<Type, IEnumerable<Orm.IDomainModel>>>> MapActions { get; } = new List<Action<TModel, Dictionary<Type, IEnumerable<Orm.IDomainModel>>>>();
