@@ -16,6 +16,8 @@ public class ClientStoreTests
     {
         var seeded = Stores.Client("web", "spa", "openid", "orders.read");
         seeded.Claims.Add(new ClientClaim { Type = "tenant_id", Value = "t1" });
+        seeded.Claims.Add(new ClientClaim { Type = "role", Value = "admin" });
+        seeded.Claims.Add(new ClientClaim { Type = "role", Value = "user" });
         seeded.ClientSecrets.Add(new Secret("s1"));
         seeded.RedirectUris.Add("https://web.example/callback");
         seeded.PostLogoutRedirectUris.Add("https://web.example/bye");
@@ -25,7 +27,7 @@ public class ClientStoreTests
 
         var client = await _stores.Clients.FindClientByIdAsync("web");
         Assert.Equal(new[] { "openid", "orders.read" }, client.AllowedScopes.OrderBy(x => x));
-        Assert.Equal(new[] { "tenant_id=t1", "type=spa" }, client.Claims.Select(x => $"{x.Type}={x.Value}").OrderBy(x => x));
+        Assert.Equal(new[] { "role=admin", "role=user", "tenant_id=t1", "type=spa" }, client.Claims.Select(x => $"{x.Type}={x.Value}").OrderBy(x => x));
         Assert.Equal(new[] { "s1" }, client.ClientSecrets.Select(x => x.Value));
         Assert.Equal(new[] { "https://web.example/callback" }, client.RedirectUris);
         Assert.Equal(new[] { "https://web.example/bye" }, client.PostLogoutRedirectUris);

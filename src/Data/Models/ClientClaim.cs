@@ -4,8 +4,8 @@ using Galtelix.Orm.Datastore;
 namespace Galtelix.Auth.Storage.Datastore.Data.Models {
 
     /// <summary>
-    /// Key is derived from Type only, so a second claim of the same type under one parent replaces
-    /// the first.
+    /// Key is derived from Type and Value, so claims of one type with different values stand side by
+    /// side under one parent.
     /// </summary>
     [Kind(nameof(ClientClaim))]
     public class ClientClaim : IDomainModel {
@@ -24,8 +24,8 @@ namespace Galtelix.Auth.Storage.Datastore.Data.Models {
         public ClientClaim CreateAndSetId(IKey parentKey = null) {
             Google.Apis.Util.Utilities.ThrowIfNullOrEmpty(Type, nameof(Type));
 
-            // Types that differ only in case hash to the same key.
-            Id = StringKey.Get((this.TypeLowercase).ToSha256(), parentKey: parentKey);
+            // Types that differ only in case hash to the same key when their values match.
+            Id = StringKey.Get($"{this.TypeLowercase}/{this.Value}".ToSha256(), parentKey: parentKey);
             
             return this;
         }
