@@ -77,11 +77,11 @@ namespace Galtelix.Auth.Storage.Datastore.Store
             scopeNames.ThrowIfNull(nameof(scopeNames));
             // Materialised once so the caller's sequence is enumerated a single time even if it is
             // lazy.
-            var enumerable = scopeNames.ToArray();
+            var scopeNamesArray = scopeNames.ToArray();
             // Each scope name becomes a string key, so identity resources are looked up directly
             // by key rather than by query.
             var identityResources = await _repository.GetByIdAsync<Data.Models.IdentityResource>(
-                enumerable.Select(StringKey.Get),
+                scopeNamesArray.Select(StringKey.Get),
                 _options.Value.StoreNamespace);
 
             // The array cast avoids copying when the repository already returned an array. Each
@@ -124,11 +124,11 @@ namespace Galtelix.Auth.Storage.Datastore.Store
             // Same contract as the identity-resource lookup: a null name list throws before the
             // store is touched.
             scopeNames.ThrowIfNull(nameof(scopeNames));
-            var enumerable = scopeNames.ToArray();
+            var scopeNamesArray = scopeNames.ToArray();
             // API scopes are stored under their name as the key, so a direct key lookup is enough
             // here.
             var scopes = await _repository.GetByIdAsync<Data.Models.ApiScope>(
-                enumerable.Select(StringKey.Get),
+                scopeNamesArray.Select(StringKey.Get),
                 _options.Value.StoreNamespace);
             // Only Property children are attached to API scopes; they have no secrets or scope
             // records.
@@ -163,14 +163,14 @@ namespace Galtelix.Auth.Storage.Datastore.Store
         {
             // A null scope list throws ArgumentNullException before any query is built.
             scopeNames.ThrowIfNull(nameof(scopeNames));
-            var enumerable = scopeNames.ToArray();
+            var scopeNamesArray = scopeNames.ToArray();
 
             // Builds one filter per requested scope and runs them together. ParentKind keeps only
             // ScopeString records owned by API resources, because clients store ScopeString
             // records of their own. The request is lowercased to compare against ScopeLowercase,
             // so "Orders.Read" and "orders.read" select the same records.
             var scopeStrings = (await _repository.QueryAsync<ScopeString>(
-                enumerable.Select(scope =>
+                scopeNamesArray.Select(scope =>
                     _repository.CreateFilterBuilder<ScopeString>(_options.Value.StoreNamespace)
                         .BuildFilterByObject(new
                         {
@@ -235,11 +235,11 @@ namespace Galtelix.Auth.Storage.Datastore.Store
         {
             // A null name list throws ArgumentNullException before any lookup.
             apiResourceNames.ThrowIfNull(nameof(apiResourceNames));
-            var enumerable = apiResourceNames.ToArray();
+            var apiResourceNamesArray = apiResourceNames.ToArray();
             // Resources are keyed by name, so this is a direct key lookup like the scope lookups
             // above.
             var apis = await _repository.GetByIdAsync<Data.Models.ApiResource>(
-                enumerable.Select(StringKey.Get),
+                apiResourceNamesArray.Select(StringKey.Get),
                 _options.Value.StoreNamespace);
             // Unlike the by-scope lookup, all three child kinds are loaded, so Scopes lists every
             // scope the resource owns.
