@@ -10,7 +10,7 @@ namespace Galtelix.Auth.Storage.Datastore.MapperProfiles
         {
             // Zero maps to a null key, mirroring LongKeyToLongConverter, so 0 round-trips as "no
             // key".
-            return source != 0 ? (LongKey) source : (LongKey) null;
+            return source != 0 ? (LongKey) source : null;
         }
     }
 }

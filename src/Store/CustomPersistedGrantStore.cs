@@ -80,8 +80,7 @@ namespace Galtelix.Auth.Storage.Datastore.Store
         public Task StoreAsync(PersistedGrant grant)
         {
             // Maps the IdentityServer model to the Datastore entity before writing it.
-            var _grant = _mapper.Map<DatastorePersistedGrant>(grant);
-            return _repository.UpsertAsync(_grant, _options.Value.StoreNamespace);
+            return _repository.UpsertAsync(_mapper.Map<DatastorePersistedGrant>(grant), _options.Value.StoreNamespace);
         }
     }
 }

@@ -17,10 +17,8 @@ namespace Galtelix.Auth.Storage.Datastore.Data.Models {
         public RedirectUris CreateAndSetId(IKey parentKey = null) {
             Google.Apis.Util.Utilities.ThrowIfNullOrEmpty(RedirectUri, nameof(RedirectUri));
 
-            string expansion = $"{(int)this.Type}/{this.RedirectUriLowercase}";
-                    
             // Generate key
-            Id = StringKey.Get(expansion, parentKey: parentKey);
+            Id = StringKey.Get($"{(int)this.Type}/{this.RedirectUriLowercase}", parentKey: parentKey);
             
             return this;
         }
