@@ -1,6 +1,6 @@
 using AutoMapper;
 using IdentityServer4.Models;
-using GaltelixAuthStorageDatastoreClient = Galtelix.Auth.Storage.Datastore.Data.IdentityServer4.Models.CustomClient;
+using CustomClient = Galtelix.Auth.Storage.Datastore.Data.IdentityServer4.Models.CustomClient;
 using GaltelixAuthStorageDatastoreModel = Galtelix.Auth.Storage.Datastore.Data.Models;
 
 namespace Galtelix.Auth.Storage.Datastore.MapperProfiles
@@ -11,7 +11,7 @@ namespace Galtelix.Auth.Storage.Datastore.MapperProfiles
         {
             // Collection members are left out of these maps, so they are never copied here; the
             // stored record's child lists must be filled or read by separate code.
-            CreateMap<GaltelixAuthStorageDatastoreModel.Client, GaltelixAuthStorageDatastoreClient>()
+            CreateMap<GaltelixAuthStorageDatastoreModel.Client, CustomClient>()
                 .ForMember(x => x.AllowedScopes, opt => opt.Ignore())
                 .ForMember(x => x.ClientSecrets, opt => opt.Ignore())
                 .ForMember(x => x.RedirectUris, opt => opt.Ignore())
@@ -22,7 +22,7 @@ namespace Galtelix.Auth.Storage.Datastore.MapperProfiles
 
             // Reverse map copies every matching member, including collections, from the custom
             // client back to the stored record.
-            CreateMap<GaltelixAuthStorageDatastoreClient, GaltelixAuthStorageDatastoreModel.Client>();
+            CreateMap<CustomClient, GaltelixAuthStorageDatastoreModel.Client>();
 
             // Same ignored collections as above: mapping a stored record to a token server client
             // leaves scopes, secrets, URIs, claims, origins and properties at their defaults.
